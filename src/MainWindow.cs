@@ -700,7 +700,7 @@ namespace Resguardo
                 ResultadoAccion res = demo ? ResultadoAccion.Bien("Resuelto.")
                     : await Task.Run(() => Remediacion.Aplicar(r.H));
                 // A failed item keeps Resuelto false. It stays pending and can be selected again.
-                r.MarcarEstado(res.Mensaje, res.Ok, atendido: res.Ok);
+                r.MarcarEstado(res.Mensaje, res.Ok, resuelto: res.Ok);
                 if (res.Ok) bien++;
                 if (res.RequiereAdmin) pideAdmin = true;
             }

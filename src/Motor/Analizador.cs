@@ -528,7 +528,7 @@ public sealed class Analizador
                         ? "Es malware conocido y está funcionando ahora mismo."
                         : "Es un programa en marcha con rasgos sospechosos.",
                     Archivo = p.Ruta, Ubicacion = p.Linea ?? p.Ruta, Motivos = e.Motivos,
-                    Accion = e.DeMicrosoft ? Accion.Ninguna : Accion.ProcesarYAislar,
+                    Accion = e.DeMicrosoft ? Accion.Ninguna : Accion.Neutralizar,
                     AccionTexto = e.DeMicrosoft ? "Revisa qué lo lanzó" : "Cerrar el proceso y apartar el archivo",
                     Motor = e.MalwareConocido ? "Reputación (Team Cymru)" : "Análisis de comportamiento de Resguardo",
                 };

@@ -1,11 +1,5 @@
 namespace Resguardo.Motor
 {
-    /// <summary>
-    /// Error is a failed check, distinct from Invalida (a signature that exists but does not
-    /// verify).
-    /// </summary>
-    public enum EstadoFirma { Valida, NoFirmado, Invalida, Error }
-
     /// <summary>Resultado de comprobar si un ejecutable lleva firma digital válida, y de quién.</summary>
     public sealed class InfoFirma
     {

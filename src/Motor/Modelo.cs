@@ -3,7 +3,7 @@ namespace Resguardo.Motor;
 /// <summary>
 /// The order matters: findings are sorted and compared by this value, so Critica must stay last.
 /// </summary>
-public enum Severidad { Info, Baja, Media, Alta, Critica }
+public enum Severidad { Info, Baja, Media, Alta, Critica, Aviso = Baja, Importante = Media }
 
 /// <summary>Categorías de lo que Resguardo detecta,
 /// tal como se guardan en Hallazgo.Categoria.</summary>

@@ -126,7 +126,7 @@ public static class Remediacion
                 }
                 // A failed stop is ignored because Start is already 4, so the service won't come
                 // back at the next boot. Quotes are stripped so the name stays a single argument.
-                try { Util.Ejecutar("sc.exe", "stop \"" + svc.Replace("\"", "") + "\""); } catch { }
+                try { Util.Ejecutar("sc.exe", "stop \"" + svc.Replace("\"", "") + "\"", System.Threading.CancellationToken.None); } catch { }
                 hecho.Add("Se desactivó el servicio.");
                 break;
         }
@@ -238,7 +238,7 @@ public static class Remediacion
         if (!File.Exists(acceso)) return ResultadoAccion.Bien("El acceso directo ya no existe.");
 
         // The original arguments are kept in the backup so the shortcut can be restored.
-        string original = Accesos.Leer(acceso).Argumentos;
+        string original = Accesos.Leer(acceso).argumentos;
         string limpio = Navegadores.LimpiarArgumentos(original);
 
         // Comprobar que se puede escribir antes de respaldarlo.
@@ -246,7 +246,7 @@ public static class Remediacion
         // The open just above throws if the shortcut can't be written. That way no backup is
         // recorded for a change that could never happen.
         Cuarentena.Respaldar("acceso", Util.Nombre(acceso), acceso, h.Titulo,
-            new() { ["argumentos"] = original }, rutaOrigen: acceso);
+            new() { ["argumentos"] = original }, copiarArchivo: acceso);
 
         if (!Accesos.CambiarArgumentos(acceso, limpio))
             return ResultadoAccion.Mal("No se pudo modificar el acceso directo.");
@@ -264,7 +264,7 @@ public static class Remediacion
         // Write access is checked before the backup, for the same reason as with shortcuts. The
         // content was already read above.
         using (new FileStream(ruta, FileMode.Open, FileAccess.ReadWrite, FileShare.Read)) { }
-        Cuarentena.Respaldar("hosts", "Archivo hosts", ruta, h.Titulo, null, rutaOrigen: ruta);
+        Cuarentena.Respaldar("hosts", "Archivo hosts", ruta, h.Titulo, null, copiarArchivo: ruta);
         // The whole file is rewritten.
         File.WriteAllLines(ruta, actual.Where(l => !quitar.Contains(l)));
         return ResultadoAccion.Bien("Se quitaron las líneas del archivo hosts.");
