@@ -41,8 +41,7 @@ public static class Programas
         var lista = new List<Hallazgo>();
         foreach (var (raiz, vista, texto) in Lugares)
         {
-            using var @base = RegistryKey.OpenBaseKey(raiz, vista);
-            using var clave = @base.OpenSubKey(ClaveDesinstalar);
+            using var clave = Persistencia.Abrir(raiz, vista, ClaveDesinstalar, false);
             if (clave is null) continue;
             foreach (string sub in clave.GetSubKeyNames())
             {

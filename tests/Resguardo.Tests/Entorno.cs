@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Microsoft.Win32;
 using Xunit;
 
 // The tests share the process's folders, registry and environment, so they run one at a time.
@@ -31,5 +32,12 @@ internal static class Entorno
     {
         File.WriteAllText(ruta, @"X5O!P%@AP[4\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS" + "-TEST-FILE!$H+H*");
         return ruta;
+    }
+
+    /// <summary>Un valor del registro, o null si falta el valor o su clave.</summary>
+    public static object? Valor(RegistryKey raiz, string clave, string nombre)
+    {
+        using var k = raiz.OpenSubKey(clave);
+        return k?.GetValue(nombre);
     }
 }

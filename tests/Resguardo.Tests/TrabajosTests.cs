@@ -19,12 +19,6 @@ public class TrabajosTests
     static Informe Analizar(ModoAnalisis modo, string? carpeta = null, IEnumerable<string>? ignorados = null)
         => new Analizador(null, CancellationToken.None, ignorados).Ejecutar(modo, carpeta);
 
-    static object? Valor(RegistryKey raiz, string clave, string nombre)
-    {
-        using var k = raiz.OpenSubKey(clave);
-        return k?.GetValue(nombre);
-    }
-
     [Fact]
     public void AnalisisDeCarpeta_InformaElArchivoDisfrazadoYRespetaLosIgnorados()
     {
@@ -135,13 +129,13 @@ public class TrabajosTests
             Assert.Equal(Accion.Neutralizar, h.Accion);
             Assert.True(Remediacion.Aplicar(h).Ok);
             Assert.False(File.Exists(exe));
-            Assert.Null(Valor(Registry.CurrentUser, Run, "MediaUpdater"));
+            Assert.Null(Entorno.Valor(Registry.CurrentUser, Run, "MediaUpdater"));
 
             var respaldos = Cuarentena.Listar().Where(e => e.Motivo == h.Titulo).ToList();
             Assert.Equal(2, respaldos.Count);
             foreach (var e in respaldos) Cuarentena.Restaurar(e);
             Assert.Equal(bytes, File.ReadAllBytes(exe));
-            Assert.Equal(comando, Valor(Registry.CurrentUser, Run, "MediaUpdater"));
+            Assert.Equal(comando, Entorno.Valor(Registry.CurrentUser, Run, "MediaUpdater"));
         }
         finally
         {
@@ -190,8 +184,8 @@ public class TrabajosTests
             var h = Red.Revisar(new List<string>(), ref elementos).Single(x => x.Accion == Accion.DesactivarProxy);
             Assert.Contains("Todo tu tráfico web pasa por 127.0.0.1:8899.", h.Motivos);
             Assert.True(Remediacion.Aplicar(h).Ok);
-            Assert.Equal(0, Valor(Registry.CurrentUser, Internet, "ProxyEnable"));
-            Assert.Null(Valor(Registry.CurrentUser, Internet, "AutoConfigURL"));
+            Assert.Equal(0, Entorno.Valor(Registry.CurrentUser, Internet, "ProxyEnable"));
+            Assert.Null(Entorno.Valor(Registry.CurrentUser, Internet, "AutoConfigURL"));
 
             Cuarentena.Restaurar(Cuarentena.Listar().Single(e => e.Tipo == "proxy" && e.Motivo == h.Titulo));
             using var k = Registry.CurrentUser.OpenSubKey(Internet)!;
@@ -224,9 +218,9 @@ public class TrabajosTests
         Assert.Equal(cfg.Ignorados, leida.Ignorados);
 
         Config.RegistrarInicio(true);
-        Assert.Equal("\"" + Util.RutaPropia + "\" --segundo-plano", Valor(Registry.CurrentUser, Run, Config.NombreInicio));
+        Assert.Equal("\"" + Util.RutaPropia + "\" --segundo-plano", Entorno.Valor(Registry.CurrentUser, Run, Config.NombreInicio));
         Config.RegistrarInicio(false);
-        Assert.Null(Valor(Registry.CurrentUser, Run, Config.NombreInicio));
+        Assert.Null(Entorno.Valor(Registry.CurrentUser, Run, Config.NombreInicio));
         new Config().Guardar();
     }
 
