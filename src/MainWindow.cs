@@ -48,6 +48,7 @@ namespace Resguardo
 
         // Protección en segundo plano.
         Vigilancia vigilancia;
+        Task arranqueVigilancia;
         Forms.NotifyIcon bandeja;
         DispatcherTimer temporizadorToast;
         bool analizando, saliendo, inicioVaAResultados;
@@ -798,7 +799,15 @@ namespace Resguardo
             else
             {
                 try { lista = Cuarentena.Listar().Select(x => new ElementoVista(x)).ToList(); }
-                catch { lista = new List<ElementoVista>(); }
+                catch (Exception ex)
+                {
+                    // A quarantine that cannot be read is not an empty one: the error is shown
+                    // and neither the list nor the empty notice.
+                    Notificar("No se pudo leer la cuarentena: " + ex.Message, true);
+                    ListaCuarentena.ItemsSource = null;
+                    CuarentenaVacia.Visibility = ListaCuarentena.Visibility = Visibility.Collapsed;
+                    return;
+                }
             }
             ListaCuarentena.ItemsSource = lista;
             CuarentenaVacia.Visibility = lista.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
@@ -865,19 +874,22 @@ namespace Resguardo
             // Calling this a second time while watching is already on does nothing, so one watcher
             // never has two alert handlers.
             if (vigilancia != null) return;
-            vigilancia = new Vigilancia();
+            var v = vigilancia = new Vigilancia();
             // Alerta is raised on the watcher's thread, so the handler is moved onto the UI thread
             // before touching the collections.
-            vigilancia.Alerta += h => Dispatcher.BeginInvoke(new Action(() => RecibirAlerta(h)));
+            v.Alerta += h => Dispatcher.BeginInvoke(new Action(() => RecibirAlerta(h)));
             // Start-up runs on a pool thread so the constructor and the toggle click do not wait
-            // for it.
-            Task.Run(() => vigilancia.Iniciar());
+            // for it. The task starts its own watcher, not whatever the field holds by then.
+            arranqueVigilancia = Task.Run(() => v.Iniciar());
             if (bandeja != null) bandeja.Visible = true;
         }
 
         void DetenerVigilancia()
         {
-            vigilancia?.Dispose();
+            // The watcher is released once its start-up has ended, so turning watching off right
+            // after turning it on leaves nothing running.
+            var v = vigilancia;
+            if (v != null) arranqueVigilancia.ContinueWith(_ => v.Dispose());
             vigilancia = null;
             if (bandeja != null) bandeja.Visible = false;
         }
@@ -889,8 +901,8 @@ namespace Resguardo
             if (h.Clave != null && cfg.Ignorados.Contains(h.Clave)) return;
             alertas.Add(h);
             // The alert is always recorded, but it only gets a row if no existing row has the same
-            // Clave. New alerts go to the top.
-            if (!resultados.Any(r => r.H.Clave == h.Clave)) resultados.Insert(0, new HallazgoVista(h));
+            // Clave. New alerts go to the top; one without a Clave always gets its own row.
+            if (h.Clave == null || !resultados.Any(r => r.H.Clave == h.Clave)) resultados.Insert(0, new HallazgoVista(h));
             PintarResultados();
             ActualizarInicio();
 

@@ -205,9 +205,12 @@ namespace Resguardo.Motor
             // without running anything.
             if (mpCmdRun == null || string.IsNullOrEmpty(ruta) || (!File.Exists(ruta) && !Directory.Exists(ruta))) return detecciones;
             // A trailing backslash is trimmed so that "C:\dir\" does not end with \" and escape
-            // the closing quote. -DisableRemediation only reports findings and does not act on
-            // them.
-            string argumentos = "-Scan -ScanType 3 -File \"" + ruta.TrimEnd('\\') + "\" -DisableRemediation";
+            // the closing quote; a drive root keeps it, doubled, because a bare "C:" means the
+            // drive's current folder. -DisableRemediation only reports findings and does not act
+            // on them.
+            string objetivo = ruta.TrimEnd('\\');
+            if (objetivo.EndsWith(":")) objetivo += "\\\\";
+            string argumentos = "-Scan -ScanType 3 -File \"" + objetivo + "\" -DisableRemediation";
             string salida;
             try { salida = Util.Ejecutar(mpCmdRun, argumentos, ct, -1, Encoding.UTF8, alIniciar).Item2; }
             catch (OperationCanceledException)

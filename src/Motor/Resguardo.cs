@@ -279,8 +279,10 @@ namespace Resguardo.Motor
             var e = new ElementoCuarentena { Id = NuevoId(), Tipo = "carpeta", Nombre = Util.Nombre(ruta), RutaOriginal = ruta, Motivo = motivo, Fecha = DateTime.Now };
             Directory.CreateDirectory(Dir(e));
             string dest = Path.Combine(Dir(e), "carpeta");
+            // When the copy already stands (the source may be partly deleted), info.json is still
+            // written, so Listar shows the entry and the files can be restored.
             try { Mover(ruta, dest); }
-            catch { try { if (!Directory.Exists(dest)) Directory.Delete(Dir(e), true); } catch { } throw; }
+            catch { try { if (!Directory.Exists(dest)) Directory.Delete(Dir(e), true); else Guardar(e); } catch { } throw; }
             Guardar(e);
             return e;
         }

@@ -208,9 +208,9 @@ public static class Util
             else { psi.UseShellExecute = true; psi.Verb = "runas"; }
 
             using var p = Process.Start(psi);
-            // After 120 seconds the wait gives up and the exit code is read while the process may
-            // still be running.
-            p.WaitForExit(120_000);
+            // After 120 seconds the wait gives up, the process is closed and the command fails.
+            if (!p.WaitForExit(120_000))
+            { try { p.Kill(); } catch { } error = "El comando no terminó en 120 segundos."; return false; }
             if (p.ExitCode != 0) { error = "El comando terminó con el código " + p.ExitCode + "."; return false; }
             return true;
         }
