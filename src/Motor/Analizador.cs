@@ -117,23 +117,23 @@ public sealed class Analizador
             _ => PesoRapido,
         };
 
-        var ruta = new List<Hallazgo>();
-        var targets = new List<string>();      // lo que recibe el motor de Microsoft Defender
+        var encontrados = new List<Hallazgo>();
+        var objetivos = new List<string>();      // lo que recibe el motor de Microsoft Defender
         try
         {
             if (modo != ModoAnalisis.Personalizado)
             {
                 // Each phase runs through Paso, so a failure in one phase becomes a warning and
                 // the next phase still runs. Only cancellation stops the sequence.
-                Paso(0, () => ruta.AddRange(FaseDefender()));
-                Paso(1, () => ruta.AddRange(FaseInicio()));
+                Paso(0, () => encontrados.AddRange(FaseDefender()));
+                Paso(1, () => encontrados.AddRange(FaseInicio()));
                 // Processes gets the list itself, not a return value, because it merges into
                 // findings already collected from earlier phases. It has to run after the startup
                 // phase for that merge to find anything.
-                Paso(2, () => FaseProcesos(ruta));
-                Paso(3, () => ruta.AddRange(Navegadores.Revisar(t => Texto(t), ref elementos)));
-                Paso(4, () => ruta.AddRange(Red.Revisar(inf.Avisos, ref elementos)));
-                Paso(5, () => ruta.AddRange(Programas.Revisar(ref elementos)));
+                Paso(2, () => FaseProcesos(encontrados));
+                Paso(3, () => encontrados.AddRange(Navegadores.Revisar(t => Texto(t), ref elementos)));
+                Paso(4, () => encontrados.AddRange(Red.Revisar(inf.Avisos, ref elementos)));
+                Paso(5, () => encontrados.AddRange(Programas.Revisar(ref elementos)));
             }
             else
             {
@@ -141,30 +141,30 @@ public sealed class Analizador
             }
             // FaseArchivos also fills candidatosMotor in the quick scan. It must therefore run
             // before the quick-scan branch below reads that list.
-            Paso(6, () => ruta.AddRange(FaseArchivos(modo, carpeta)));
+            Paso(6, () => encontrados.AddRange(FaseArchivos(modo, carpeta)));
 
             // In folder mode this relies on the caller passing a folder. A null here is later
             // filtered out by FaseMotor's IsNullOrEmpty check.
-            if (modo == ModoAnalisis.Personalizado) targets.Add(carpeta!);
-            else if (modo == ModoAnalisis.Completo) { targets.Add(Util.Perfil); targets.Add(Util.ProgramData); }
-            else targets.AddRange(candidatosMotor);
+            if (modo == ModoAnalisis.Personalizado) objetivos.Add(carpeta!);
+            else if (modo == ModoAnalisis.Completo) { objetivos.Add(Util.Perfil); objetivos.Add(Util.ProgramData); }
+            else objetivos.AddRange(candidatosMotor);
 
             // Files already flagged by earlier phases are sent to the Defender engine as well.
             // Files under Windows and Program Files are excluded to keep the engine pass short.
-            foreach (var h in ruta)
+            foreach (var h in encontrados)
                 if (h.Archivo is not null && File.Exists(h.Archivo)
                     && !Util.DentroDe(h.Archivo, Util.Windows)
                     && !Util.DentroDe(h.Archivo, Util.ProgramFiles)
                     && !Util.DentroDe(h.Archivo, Util.ProgramFilesX86))
-                    targets.Add(h.Archivo);
-            Paso(7, () => ruta.AddRange(FaseMotor(targets)));
+                    objetivos.Add(h.Archivo);
+            Paso(7, () => encontrados.AddRange(FaseMotor(objetivos)));
         }
         catch (OperationCanceledException) { inf.Cancelado = true; }
 
         var hallazgos = new List<Hallazgo>();
         // Findings with no key get a fresh GUID, so they are never merged. Findings sharing a key
         // collapse into the one with the highest severity.
-        foreach (var g in ruta.GroupBy(h => h.Clave ?? Guid.NewGuid().ToString()))
+        foreach (var g in encontrados.GroupBy(h => h.Clave ?? Guid.NewGuid().ToString()))
             hallazgos.Add(g.OrderByDescending(x => x.Severidad).First());
 
         // The ignore list is compared case-insensitively. A null key would have been replaced by a
@@ -624,31 +624,31 @@ public sealed class Analizador
         bool Cualquiera(string f) => Heuristica.EsEjecutable(f) || Heuristica.EsScript(f);
 
         Texto("Buscando archivos ejecutables", 0, true);
-        var lista0 = new List<string>();
+        var rutas = new List<string>();
         if (modo == ModoAnalisis.Personalizado)
         {
-            lista0.AddRange(Recorrer(carpeta, 64, Cualquiera));
+            rutas.AddRange(Recorrer(carpeta, 64, Cualquiera));
         }
         else
         {
             // Take stops the lazy walk after 1500 matches, which caps time spent in large download
             // or temp folders.
-            lista0.AddRange(Recorrer(Util.Descargas, 3, Cualquiera).Take(1500));
-            lista0.AddRange(Recorrer(Util.Escritorio, 2, Cualquiera).Take(1500));
-            lista0.AddRange(Recorrer(Util.Temp, 2, Cualquiera).Take(1500));
-            lista0.AddRange(Recorrer(Util.AppData, 1, Cualquiera));
-            lista0.AddRange(Recorrer(Util.LocalAppData, 1, Cualquiera));
-            lista0.AddRange(Recorrer(Util.ProgramData, 1, Ejecutable));
-            lista0.AddRange(Recorrer(Util.Publico, 3, Cualquiera));
+            rutas.AddRange(Recorrer(Util.Descargas, 3, Cualquiera).Take(1500));
+            rutas.AddRange(Recorrer(Util.Escritorio, 2, Cualquiera).Take(1500));
+            rutas.AddRange(Recorrer(Util.Temp, 2, Cualquiera).Take(1500));
+            rutas.AddRange(Recorrer(Util.AppData, 1, Cualquiera));
+            rutas.AddRange(Recorrer(Util.LocalAppData, 1, Cualquiera));
+            rutas.AddRange(Recorrer(Util.ProgramData, 1, Ejecutable));
+            rutas.AddRange(Recorrer(Util.Publico, 3, Cualquiera));
             if (modo == ModoAnalisis.Completo)
             {
-                lista0.AddRange(Recorrer(Util.Perfil, 64, Ejecutable));
+                rutas.AddRange(Recorrer(Util.Perfil, 64, Ejecutable));
                 // ProgramData is walked again here at full depth. The Distinct below removes the
                 // overlap with the shallow walk.
-                lista0.AddRange(Recorrer(Util.ProgramData, 64, Ejecutable));
-                lista0.AddRange(Recorrer(Util.ProgramFiles, 64, Ejecutable));
+                rutas.AddRange(Recorrer(Util.ProgramData, 64, Ejecutable));
+                rutas.AddRange(Recorrer(Util.ProgramFiles, 64, Ejecutable));
                 if (!Util.Igual(Util.ProgramFilesX86, Util.ProgramFiles))
-                    lista0.AddRange(Recorrer(Util.ProgramFilesX86, 64, Ejecutable));
+                    rutas.AddRange(Recorrer(Util.ProgramFilesX86, 64, Ejecutable));
             }
         }
 
@@ -671,7 +671,7 @@ public sealed class Analizador
         }
 
         string propia = Util.RutaPropia;
-        var lista = lista0.Distinct(StringComparer.OrdinalIgnoreCase).Where(f => !Util.Igual(f, propia)).ToList();
+        var lista = rutas.Distinct(StringComparer.OrdinalIgnoreCase).Where(f => !Util.Igual(f, propia)).ToList();
         var res = new ConcurrentBag<Hallazgo>();
         int hechos = 0;
         Parallel.ForEach(lista,
