@@ -212,9 +212,9 @@ namespace Resguardo.Motor
                     || configuracion == (int)Configuracion.ComponenteExterno)
                     continue;
 
-                bool dePoliticaDeWindows = info.TryGetValue("was_installed_by_default", out var pdefecto) && pdefecto is bool pd1 && pd1;
-                bool dePoliticaDeEmpresa = info.TryGetValue("was_installed_by_oem", out var poem) && poem is bool poe1 && poe1;
-                if (dePoliticaDeWindows || dePoliticaDeEmpresa) continue;
+                bool porDefecto = info.TryGetValue("was_installed_by_default", out var pdefecto) && pdefecto is bool pd && pd;
+                bool delFabricante = info.TryGetValue("was_installed_by_oem", out var poem) && poem is bool po && po;
+                if (porDefecto || delFabricante) continue;
 
                 string ruta = info.TryGetValue("path", out var rp) ? rp as string : null;
                 string dir = ruta == null ? null : (Util.Absoluta(ruta) ? ruta : Util.Unir(Util.Unir(perfil, "Extensions"), ruta));
@@ -234,17 +234,17 @@ namespace Resguardo.Motor
                 // El nombre «de verdad» suele ser un código que el traductor
                 // resuelve: hay que ir a buscarlo o el hallazgo sale capado.
                 string nombre = NombreExtension(manifest, dir) ?? id;
-                bool vieneDeWindows = info.TryGetValue("from_webstore", out object wsw) && wsw is bool ws && ws;
+                bool deTienda = info.TryGetValue("from_webstore", out object wsw) && wsw is bool ws && ws;
                 string actualiza = manifest.TryGetValue("update_url", out var u) ? u as string : null;
                 // An update_url pointing at a known store counts as coming from a store even when
                 // from_webstore is missing or false.
-                if (actualiza != null && UrlsTienda.Any(t => Util.Contiene(actualiza, t))) vieneDeWindows = true;
+                if (actualiza != null && UrlsTienda.Any(t => Util.Contiene(actualiza, t))) deTienda = true;
 
                 bool desactivada = false;
                 if (info.TryGetValue("state", out object estado) && estado is int es && es == 0) desactivada = true;
                 // disable_reasons may be a bit mask integer or a list; either non-zero or
                 // non-empty marks it disabled.
-                if (info.TryGetValue("disable_reasons", out object razones) && ((razones is int n1 && n1 != 0) || razones is object[] o1 && o1.Length > 0)) desactivada = true;
+                if (info.TryGetValue("disable_reasons", out object razones) && ((razones is int mascara && mascara != 0) || razones is object[] lista && lista.Length > 0)) desactivada = true;
 
                 var eval = new Evaluacion();
                 switch ((Configuracion)configuracion)
@@ -267,13 +267,13 @@ namespace Resguardo.Motor
                 }
                 // Only Normal installs get this penalty; the other locations already scored above,
                 // so they are not penalised twice.
-                if (!vieneDeWindows && configuracion == (int)Configuracion.Normal) eval.Sumar(25, "No proviene de una tienda oficial de extensiones.");
+                if (!deTienda && configuracion == (int)Configuracion.Normal) eval.Sumar(25, "No proviene de una tienda oficial de extensiones.");
                 // Nothing suspicious scored: a store-installed normal extension is not reported
                 // regardless of its permissions.
                 if (eval.Puntos == 0) continue;
 
                 // Lo que pide: permisos, sitios y páginas donde se mete.
-                var pidio = Cadenas(manifest.TryGetValue("permissions", out var rp2) ? rp2 : null)
+                var pidio = Cadenas(manifest.TryGetValue("permissions", out var permisos) ? permisos : null)
                     .Concat(Cadenas(manifest.TryGetValue("host_permissions", out var rh) ? rh : null)).ToList();
                 if (manifest.TryGetValue("content_scripts", out object cs) && cs is IEnumerable csLista)
                     foreach (var entrada in csLista)
@@ -307,11 +307,11 @@ namespace Resguardo.Motor
 
                 // Sólo se aparta la carpeta si la cargó un programa o si,
                 // desempaquetada, está fuera del perfil o en una carpeta temporal.
-                bool enPerfil = dir != null && (Util.DentroDe(dir, Util.AppData) && !Util.DentroDe(dir, perfil) || Heuristica.EnTemporal(dir));
+                bool fueraDelPerfil = dir != null && (Util.DentroDe(dir, Util.AppData) && !Util.DentroDe(dir, perfil) || Heuristica.EnTemporal(dir));
                 // && binds tighter than ||: command-line loads always qualify for quarantine,
-                // unpacked developer loads only when enPerfil holds.
+                // unpacked developer loads only when fueraDelPerfil holds.
                 if (configuracion == (int)Configuracion.DesdeComandoDeInicio
-                    || configuracion == (int)Configuracion.Desarrollador && enPerfil)
+                    || configuracion == (int)Configuracion.Desarrollador && fueraDelPerfil)
                 {
                     if (dir != null && System.IO.Directory.Exists(dir))
                     {
@@ -421,19 +421,19 @@ namespace Resguardo.Motor
                 {
                     // LocalMachine is read in the 64-bit view so a 32-bit process still sees the
                     // policies the browsers read; CurrentUser is the same in both views.
-                    using (var raiz = Persistencia.Abrir(h, h == RegistryHive.LocalMachine ?  RegistryView.Registry64 :  RegistryView.Default, clave, false))
+                    using (var raiz = Persistencia.Abrir(h, h == RegistryHive.LocalMachine ? RegistryView.Registry64 : RegistryView.Default, clave, false))
                     {
                         if (raiz == null) continue;
                         contador++;
 
                         // Instalar extensiones a la fuerza es la pieza clave;
                         // si no se actualiza desde una tienda, pesa más.
-                        using (var bosque = raiz.OpenSubKey("ExtensionInstallForcelist"))
+                        using (var forzadas = raiz.OpenSubKey("ExtensionInstallForcelist"))
                         {
-                            if (bosque != null)
-                                foreach (var nombre in bosque.GetValueNames())
+                            if (forzadas != null)
+                                foreach (var nombre in forzadas.GetValueNames())
                                 {
-                                    string contenido = bosque.GetValue(nombre) as string ?? "";
+                                    string contenido = forzadas.GetValue(nombre) as string ?? "";
                                     // A forcelist entry is "id" or "id;updateUrl"; an entry with
                                     // no ';' is served from the browser's own store.
                                     string id = contenido.Split(new[] { ';' })[0];
@@ -492,15 +492,15 @@ namespace Resguardo.Motor
 
             foreach (var h in new[] { RegistryHive.LocalMachine, RegistryHive.CurrentUser })
             {
-                using (var clave = Persistencia.Abrir(h, h == RegistryHive.LocalMachine ?  RegistryView.Registry64 :  RegistryView.Default, "SOFTWARE\\Policies\\Mozilla\\Firefox", false))
+                using (var clave = Persistencia.Abrir(h, h == RegistryHive.LocalMachine ? RegistryView.Registry64 : RegistryView.Default, "SOFTWARE\\Policies\\Mozilla\\Firefox", false))
                 {
                     if (clave == null) continue;
                     contador++;
-                    using (var bosque = clave.OpenSubKey("Extensions\\Install"))
-                        if (bosque != null)
-                            foreach (var nombre in bosque.GetValueNames())
+                    using (var forzadas = clave.OpenSubKey("Extensions\\Install"))
+                        if (forzadas != null)
+                            foreach (var nombre in forzadas.GetValueNames())
                                 resultado.Add(HallazgoPolitica("Firefox", h, "SOFTWARE\\Policies\\Mozilla\\Firefox\\Extensions\\Install",
-                                    nombre, bosque.GetValue(nombre) as string, 50,
+                                    nombre, forzadas.GetValue(nombre) as string, 50,
                                     "Una directiva obliga a instalar un complemento en Firefox",
                                     "Instala a la fuerza un complemento."));
                     using (var buscador = clave.OpenSubKey("SearchEngines"))
@@ -593,7 +593,7 @@ namespace Resguardo.Motor
                 try
                 {
                     archivos = System.IO.Directory.GetFiles(carpeta, "*.lnk",
-                        recursivo ?  System.IO.SearchOption.AllDirectories :  System.IO.SearchOption.TopDirectoryOnly);
+                        recursivo ? System.IO.SearchOption.AllDirectories : System.IO.SearchOption.TopDirectoryOnly);
                 }
                 catch { continue; }
 
