@@ -109,10 +109,10 @@ namespace Resguardo
             {
                 // Checked first, so a security-setting finding stays in "config" even when its
                 // severity is Alta or higher.
-                if (H.Categoria == "Configuración de seguridad") return "config";
+                if (H.Categoria == Categorias.Configuracion) return "config";
                 // Alta and above, or anything in the "Amenaza" category, counts as a threat.
                 // Everything else falls into "revisar".
-                if ((int)H.Severidad >= (int)Severidad.Alta || H.Categoria == "Amenaza") return "amenazas";
+                if ((int)H.Severidad >= (int)Severidad.Alta || H.Categoria == Categorias.Amenaza) return "amenazas";
                 return "revisar";
             }
         }

@@ -216,7 +216,7 @@ public sealed class Analizador
         {
             var h = new Hallazgo
             {
-                Clave = $"defender|{clave}", Severidad = severidad, Categoria = "Configuración de seguridad",
+                Clave = $"defender|{clave}", Severidad = severidad, Categoria = Categorias.Configuracion,
                 Titulo = titulo, Detalle = detalle, Accion = accion, AccionTexto = accionTexto, Motor = "Microsoft Defender",
             };
             lista.Add(h);
@@ -325,11 +325,11 @@ public sealed class Analizador
             lista.Add(new Hallazgo
             {
                 Clave = "defender|activa|" + (a.Nombre + "|" + a.Archivo).ToLowerInvariant(),
-                Severidad = Severidad.Critica, Categoria = "Amenaza", Titulo = "Amenaza activa: " + a.Nombre,
+                Severidad = Severidad.Critica, Categoria = Categorias.Amenaza, Titulo = "Amenaza activa: " + a.Nombre,
                 Detalle = "Microsoft Defender la detectó pero no pudo terminar de limpiarla.", Archivo = a.Archivo,
                 Accion = existe ? Accion.RemediarDefender : Accion.AbrirSeguridadWindows,
                 AccionTexto = existe ? "Eliminar con Microsoft Defender" : "Ver en Seguridad de Windows",
-                Motor = "Motor de Microsoft Defender",
+                Motor = Motores.Defender,
             });
         }
         return lista;
@@ -420,7 +420,7 @@ public sealed class Analizador
         var nombre = NombreAmigable(e, cmd);
         var h = new Hallazgo
         {
-            Clave = e.Clave, Severidad = severidad, Categoria = "Inicio automático",
+            Clave = e.Clave, Severidad = severidad, Categoria = Categorias.Inicio,
             Titulo = e.Origen switch
             {
                 "tarea" => $"Tarea programada «{nombre}»",
@@ -438,7 +438,7 @@ public sealed class Analizador
                     _ => "Windows lo ejecuta automáticamente.",
                 },
             Archivo = archivo, Ubicacion = $"{e.Ubicacion} → {e.Nombre}", Motivos = ev.Motivos,
-            Motor = ev.MalwareConocido ? "Reputación (Team Cymru)" : "Análisis de comportamiento de Resguardo",
+            Motor = ev.MalwareConocido ? Motores.Reputacion : Motores.Heuristica,
         };
         foreach (var kv in e.Datos) h.Datos[kv.Key] = kv.Value;
         h.Datos["origen"] = e.Origen;
@@ -522,7 +522,7 @@ public sealed class Analizador
 
                 var h = new Hallazgo
                 {
-                    Clave = $"proceso|{p.Ruta}".ToLowerInvariant(), Severidad = severidad, Categoria = "Proceso en ejecución",
+                    Clave = $"proceso|{p.Ruta}".ToLowerInvariant(), Severidad = severidad, Categoria = Categorias.Proceso,
                     Titulo = $"«{p.Nombre}» está en ejecución",
                     Detalle = e.MalwareConocido
                         ? "Es malware conocido y está funcionando ahora mismo."
@@ -530,7 +530,7 @@ public sealed class Analizador
                     Archivo = p.Ruta, Ubicacion = p.Linea ?? p.Ruta, Motivos = e.Motivos,
                     Accion = e.DeMicrosoft ? Accion.Ninguna : Accion.Neutralizar,
                     AccionTexto = e.DeMicrosoft ? "Revisa qué lo lanzó" : "Cerrar el proceso y apartar el archivo",
-                    Motor = e.MalwareConocido ? "Reputación (Team Cymru)" : "Análisis de comportamiento de Resguardo",
+                    Motor = e.MalwareConocido ? Motores.Reputacion : Motores.Heuristica,
                 };
                 h.Datos["origen"] = "proceso";
                 h.Datos["pid"] = string.Join(",", g.Select(x => x.Pid));
@@ -694,14 +694,14 @@ public sealed class Analizador
                 var h = new Hallazgo
                 {
                     Clave = $"archivo|{f}".ToLowerInvariant(), Severidad = severidad,
-                    Categoria = e.MalwareConocido ? "Amenaza" : "Programa no deseado",
+                    Categoria = e.MalwareConocido ? Categorias.Amenaza : Categorias.NoDeseado,
                     Titulo = e.MalwareConocido ? $"Malware conocido: {Util.Nombre(f)}" : $"Archivo sospechoso: {Util.Nombre(f)}",
                     Detalle = e.MalwareConocido
                         ? "Varios antivirus ya identificaron este archivo exacto como malicioso."
                         : "Usa trucos para hacerse pasar por otra cosa.",
                     Archivo = f, Ubicacion = Util.Carpeta(f), Motivos = e.Motivos,
                     Accion = Accion.Cuarentena, AccionTexto = "Poner en cuarentena",
-                    Motor = e.MalwareConocido ? "Reputación (Team Cymru)" : "Análisis de comportamiento de Resguardo",
+                    Motor = e.MalwareConocido ? Motores.Reputacion : Motores.Heuristica,
                 };
                 h.Datos["origen"] = "archivo";
                 h.Datos["cuarentena"] = f;
@@ -779,14 +779,14 @@ public sealed class Analizador
         {
             Clave = $"defender|{a.Nombre}|{contenedor}".ToLowerInvariant(),
             Severidad = noDeseado ? Severidad.Alta : Severidad.Critica,
-            Categoria = noDeseado ? "Programa no deseado" : "Amenaza",
+            Categoria = noDeseado ? Categorias.NoDeseado : Categorias.Amenaza,
             Titulo = (noDeseado ? "Programa no deseado: " : "Amenaza: ") + a.Nombre,
             Detalle = noDeseado
                 ? "El motor de Microsoft lo clasifica como programa potencialmente no deseado."
                 : "El motor de Microsoft Defender identificó este archivo como malicioso.",
             Archivo = contenedor, Ubicacion = a.Archivo,
             Accion = Accion.RemediarDefender, AccionTexto = "Eliminar con Microsoft Defender",
-            Motor = "Motor de Microsoft Defender",
+            Motor = Motores.Defender,
         };
         if (a.Archivo is not null && a.Archivo.Contains("->"))
             h.Motivos.Add("Está dentro de un archivo comprimido: " + a.Archivo.Substring(a.Archivo.IndexOf("->") + 2));

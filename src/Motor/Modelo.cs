@@ -45,10 +45,6 @@ public enum Accion
 /// <summary>Los motores de Resguardo, con los que se etiquetan los hallazgos.</summary>
 public static class Motores
 {
-    /// <summary>
-    /// Vigilancia writes the reputation and heuristic labels out as literals, so changing these
-    /// values leaves those labels out of step.
-    /// </summary>
     public const string Defender = "Motor de Microsoft Defender";
     public const string Reputacion = "Reputación (Team Cymru)";
     public const string Heuristica = "Análisis de comportamiento de Resguardo";

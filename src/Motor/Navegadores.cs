@@ -294,13 +294,13 @@ namespace Resguardo.Motor
                 {
                     Clave = ("extension|" + navegador + "|" + id).ToLowerInvariant(),
                     Severidad = sev,
-                    Categoria = "Navegador",
+                    Categoria = Categorias.Navegador,
                     Titulo = "Extensión «" + nombre + "» en " + navegador,
                     Detalle = "Una extensión instalada fuera de la tienda puede mostrar publicidad, cambiar tus búsquedas o espiar lo que haces en la web. Si no la instalaste tú, quítala.",
                     Archivo = dir,
                     Ubicacion = perfil,
                     Motivos = eval.Motivos,
-                    Motor = "Análisis de comportamiento de Resguardo",
+                    Motor = Motores.Heuristica,
                 };
                 h.Datos["origen"] = "extension";
                 h.Datos["id"] = id;
@@ -385,7 +385,7 @@ namespace Resguardo.Motor
             {
                 Clave = ("politica|" + navegador + "|" + clave + "|" + valor).ToLowerInvariant(),
                 Severidad = Heuristica.SeveridadDe(eval.Puntos),
-                Categoria = "Navegador",
+                Categoria = Categorias.Navegador,
                 Titulo = titulo,
                 Detalle = "En una computadora de casa las directivas del navegador casi siempre las pone un programa no deseado para que no puedas cambiar la configuración. Si tu navegador dice «Administrado por tu organización» y no es una computadora de trabajo, quítala.",
                 Ubicacion = Persistencia.NombreRaiz(h) + "\\" + clave + " → " + valor,
@@ -399,7 +399,7 @@ namespace Resguardo.Motor
                     ["clave"] = clave,
                     ["valor"] = valor,
                 },
-                Motor = "Análisis de comportamiento de Resguardo",
+                Motor = Motores.Heuristica,
             };
             if (!string.IsNullOrEmpty(contenido)) hallazgo.Motivos.Add("Valor: " + contenido);
             return hallazgo;
@@ -534,7 +534,7 @@ namespace Resguardo.Motor
                 {
                     Clave = ("politica|firefox|" + ruta).ToLowerInvariant(),
                     Severidad = Severidad.Media,
-                    Categoria = "Navegador",
+                    Categoria = Categorias.Navegador,
                     Titulo = "Firefox tiene directivas impuestas",
                     Detalle = "Un archivo de directivas en la carpeta de Firefox fija extensiones, buscador o proxy. Si no es una computadora de trabajo, probablemente lo puso un programa no deseado.",
                     Archivo = ruta,
@@ -542,7 +542,7 @@ namespace Resguardo.Motor
                     Motivos = new List<string> { "Fija: " + string.Join(", ", delicadas) + "." },
                     Accion = Accion.Cuarentena,
                     AccionTexto = "Apartar el archivo de directivas (requiere administrador)",
-                    Motor = "Análisis de comportamiento de Resguardo",
+                    Motor = Motores.Heuristica,
                 };
                 hallazgo.Datos["origen"] = "archivo";
                 hallazgo.Datos["cuarentena"] = ruta;
@@ -620,7 +620,7 @@ namespace Resguardo.Motor
                     {
                         Clave = ("acceso|" + lnk).ToLowerInvariant(),
                         Severidad = sev,
-                        Categoria = "Navegador",
+                        Categoria = Categorias.Navegador,
                         Titulo = "El acceso directo «" + System.IO.Path.GetFileNameWithoutExtension(lnk) + "» abre el navegador con algo añadido",
                         Detalle = "Es un truco común del adware: el acceso directo de siempre abre el navegador con una página fija, una extensión o un proxy.",
                         Archivo = lnk,
@@ -633,7 +633,7 @@ namespace Resguardo.Motor
                             ["acceso"] = lnk,
                             ["argumentos"] = args,
                         },
-                        Motor = "Análisis de comportamiento de Resguardo",
+                        Motor = Motores.Heuristica,
                     };
                     resultado.Add(h);
                 }

@@ -180,7 +180,7 @@ public sealed class Vigilancia : IDisposable
                     Motivos = hr.Motivos,
                     Accion = Accion.Cuarentena,
                     AccionTexto = "Poner en cuarentena",
-                    Motor = hr.MalwareConocido ? "Reputación (Team Cymru)" : "Análisis de comportamiento de Resguardo"
+                    Motor = hr.MalwareConocido ? Motores.Reputacion : Motores.Heuristica
                 };
                 h.Datos["origen"] = "archivo"; h.Datos["cuarentena"] = ruta;
                 hallazgos.Add(h);
