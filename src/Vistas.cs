@@ -66,7 +66,7 @@ namespace Resguardo
         {
             H = h;
             // Seleccionado si es importante, salvo los que aún dependen de elegir algo más.
-            seleccionado = (int)h.Severidad >= (int)Severidad.Media
+            seleccionado = h.Severidad >= Severidad.Media
                            && Seleccionable && !(h.Accion == Accion.AbrirSeguridadWindows);
         }
 
@@ -112,7 +112,7 @@ namespace Resguardo
                 if (H.Categoria == Categorias.Configuracion) return "config";
                 // Alta and above, or anything in the "Amenaza" category, counts as a threat.
                 // Everything else falls into "revisar".
-                if ((int)H.Severidad >= (int)Severidad.Alta || H.Categoria == Categorias.Amenaza) return "amenazas";
+                if (H.Severidad >= Severidad.Alta || H.Categoria == Categorias.Amenaza) return "amenazas";
                 return "revisar";
             }
         }

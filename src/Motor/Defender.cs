@@ -212,7 +212,7 @@ namespace Resguardo.Motor
             if (objetivo.EndsWith(":")) objetivo += "\\\\";
             string argumentos = "-Scan -ScanType 3 -File \"" + objetivo + "\" -DisableRemediation";
             string salida;
-            try { salida = Util.Ejecutar(mpCmdRun, argumentos, ct, -1, Encoding.UTF8, alIniciar).Item2; }
+            try { salida = Util.Ejecutar(mpCmdRun, argumentos, ct, -1, Encoding.UTF8, alIniciar).salida; }
             catch (OperationCanceledException)
             {
                 // Detener a medias dejaría el análisis en marcha y ocuparía el siguiente.

@@ -113,13 +113,13 @@ namespace Resguardo.Motor
                     Accion = Accion.LimpiarAccesoDirecto,
                     Datos = { ["acceso"] = lnk }
                 });
-                string leido = Accesos.Leer(lnk).Item2;
+                string leido = Accesos.Leer(lnk).argumentos;
                 // Cleaning is expected to keep only the profile argument and to drop the extension
                 // and the URL.
                 Ok(r2.Ok && leido == "--profile-directory=Default", "Acceso directo limpio: «" + leido + "»");
                 var aq = Cuarentena.Listar().FirstOrDefault(x => x.Tipo == "acceso" && Util.Igual(x.RutaOriginal, lnk));
                 if (aq != null) Cuarentena.Restaurar(aq);
-                Ok(Util.Contiene(Accesos.Leer(lnk).Item2, "--load-extension"), "Acceso directo restaurado");
+                Ok(Util.Contiene(Accesos.Leer(lnk).argumentos, "--load-extension"), "Acceso directo restaurado");
 
                 // --- firma ---
                 InfoFirma firmaNotepad = Firmas.Verificar(Path.Combine(Util.System32, "notepad.exe"), true);
@@ -168,14 +168,14 @@ namespace Resguardo.Motor
             {
                 // A missing, empty or corrupt file falls back to the defaults.
                 if (File.Exists(Ruta))
-                    return new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Config>(File.ReadAllText(Ruta)) ?? new Config();
+                    return new JavaScriptSerializer().Deserialize<Config>(File.ReadAllText(Ruta)) ?? new Config();
             }
             catch { }
             return new Config();
         }
         public void Guardar()
         {
-            try { Directory.CreateDirectory(Carpeta); File.WriteAllText(Ruta, new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(this)); }
+            try { Directory.CreateDirectory(Carpeta); File.WriteAllText(Ruta, new JavaScriptSerializer().Serialize(this)); }
             catch { }
         }
 

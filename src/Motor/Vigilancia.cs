@@ -39,9 +39,7 @@ public sealed class Vigilancia : IDisposable
 
         foreach (var (raiz, vista, clave) in Persistencia.ClavesRun)
         {
-            // Local copies give each thread its own values from the tuple.
-            var r = raiz; var v = vista; var c = clave;
-            var hilo = new Thread(() => VigilarClave(r, v, c)) { IsBackground = true, Name = "Resguardo " + clave };
+            var hilo = new Thread(() => VigilarClave(raiz, vista, clave)) { IsBackground = true, Name = "Resguardo " + clave };
             hilo.Start();
         }
         foreach (var d in Persistencia.CarpetasDeInicio) Observar(d, (_, e) => Programar());
