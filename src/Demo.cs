@@ -18,23 +18,23 @@ internal static class Demo
     {
         // Inicio is 09:38:22 and Fin is 09:41:00, both on today's date.
         var hoy = DateTime.Today;
-        var inicio = hoy.AddHours(9).AddMinutes(41);
+        var fin = hoy.AddHours(9).AddMinutes(41);
         var informe = new Informe
         {
             Modo = "Análisis rápido",
-            Inicio = inicio.AddMinutes(-2).AddSeconds(-38),
-            Fin = inicio,
+            Inicio = fin.AddMinutes(-2).AddSeconds(-38),
+            Fin = fin,
             Elementos = 1286,
             Archivos = 574,
             Consultas = 212,
             Hallazgos =
             {
-                cw(Severidad.Critica, "Amenaza", "Amenaza: Trojan:Win32/Wacatac.B!ml",
+                Ejemplo(Severidad.Critica, "Amenaza", "Amenaza: Trojan:Win32/Wacatac.B!ml",
                     "El motor de Microsoft Defender identificó este archivo como malicioso.",
                     @"C:\Users\Ana\Downloads\factura_octubre.pdf.exe",
                     "Eliminar con Microsoft Defender", "Motor de Microsoft Defender",
                     "Tiene doble extensión para hacerse pasar por un documento."),
-                cw(Severidad.Critica, "Inicio automático", "«WinHelper» arranca con Windows",
+                Ejemplo(Severidad.Critica, "Inicio automático", "«WinHelper» arranca con Windows",
                     "Es malware conocido y Windows lo ejecuta automáticamente.",
                     @"C:\Users\Ana\AppData\Roaming\WinHelper\svch0st.exe",
                     "Quitar del inicio y apartar el archivo", "Reputación (Team Cymru)",
@@ -42,36 +42,36 @@ internal static class Demo
                     "Su nombre imita al de svchost.exe, un programa de Windows.",
                     "No tiene firma digital del fabricante.",
                     "Está en ejecución ahora mismo."),
-                cw(Severidad.Alta, "Inicio automático", "Tarea programada «UpdateCheck»",
+                Ejemplo(Severidad.Alta, "Inicio automático", "Tarea programada «UpdateCheck»",
                     "Windows la ejecuta según un calendario o un evento.",
                     @"C:\Windows\System32\WindowsPowerShell\v1.0\powershell.exe",
                     "Desactivar la tarea", "Análisis de comportamiento de Resguardo",
                     "Ejecuta PowerShell con un comando escondido en Base64.",
                     "Abre PowerShell en una ventana oculta.",
                     "Descarga algo de internet cada vez que se ejecuta."),
-                cw(Severidad.Media, "Navegador", "Extensión «Search Tab Pro» en Google Chrome",
+                Ejemplo(Severidad.Media, "Navegador", "Extensión «Search Tab Pro» en Google Chrome",
                     "Una extensión instalada fuera de la tienda puede mostrar publicidad, cambiar tus " +
                     "búsquedas o espiar lo que haces en la web. Si no la instalaste tú, quítala.",
                     @"C:\Users\Ana\AppData\Local\SearchTab\ext",
                     "Apartar la carpeta de la extensión", "Análisis de comportamiento de Resguardo",
                     "La cargó un programa por línea de comandos (--load-extension).",
                     "Puede leer y modificar todas las páginas que visitas."),
-                cw(Severidad.Media, "Programa no deseado", "Wave Browser está instalado",
+                Ejemplo(Severidad.Media, "Programa no deseado", "Wave Browser está instalado",
                     "Los fabricantes de seguridad lo consideran un programa potencialmente no deseado " +
                     "(PUP). Si no lo instalaste a propósito, desinstálalo.",
                     @"C:\Users\Ana\AppData\Local\WaveBrowser",
                     "Abrir su desinstalador", "Análisis de comportamiento de Resguardo",
                     "Navegador que se instala con engaños y cambia tu buscador."),
-                cw(Severidad.Media, "Configuración de seguridad", "El bloqueo de programas no deseados está desactivado",
+                Ejemplo(Severidad.Media, "Configuración de seguridad", "El bloqueo de programas no deseados está desactivado",
                     "Microsoft Defender puede bloquear adware, barras de herramientas y programas que llegan " +
                     "escondidos en otros instaladores, pero en Windows viene apagado.",
                     null, "Activarlo (requiere administrador)", "Microsoft Defender"),
-                cw(Severidad.Baja, "Red", "Tu conexión a internet pasa por un proxy",
+                Ejemplo(Severidad.Baja, "Red", "Tu conexión a internet pasa por un proxy",
                     "Si no configuraste tú un proxy ni usas uno en el trabajo, un programa pudo ponerlo " +
                     "para ver o cambiar lo que navegas.",
                     null, "Desactivar el proxy", "Análisis de comportamiento de Resguardo",
                     "Todo tu tráfico web pasa por 127.0.0.1:8899."),
-                cw(Severidad.Baja, "Configuración de seguridad", "La protección contra alteraciones está apagada",
+                Ejemplo(Severidad.Baja, "Configuración de seguridad", "La protección contra alteraciones está apagada",
                     "Impide que un programa malicioso apague el antivirus. Solo se puede activar a mano " +
                     "en Seguridad de Windows.",
                     null, "Abrir Seguridad de Windows", "Microsoft Defender")
@@ -130,7 +130,7 @@ internal static class Demo
     /// Every sample finding starts with Accion.Neutralizar and uses its title as Clave, so two
     /// findings with the same title would share a key; the variadic motivos may be empty.
     /// </summary>
-    internal static Hallazgo cw(Severidad s, string cat, string titulo, string detalle,
+    internal static Hallazgo Ejemplo(Severidad s, string cat, string titulo, string detalle,
         string? archivo, string accion, string motor, params string[] motivos) => new()
         {
             Severidad = s, Categoria = cat, Titulo = titulo, Detalle = detalle,
