@@ -187,8 +187,8 @@ namespace Resguardo
             bandeja = new Forms.NotifyIcon { Text = "Resguardo", Visible = false };
             try
             {
-                var sri = Application.GetResourceStream(new Uri("pack://application:,,,/resguardo.ico"));
-                bandeja.Icon = new System.Drawing.Icon(sri.Stream,
+                var recurso = Application.GetResourceStream(new Uri("pack://application:,,,/resguardo.ico"));
+                bandeja.Icon = new System.Drawing.Icon(recurso.Stream,
                     System.Windows.Forms.SystemInformation.SmallIconSize);
             }
             catch { bandeja.Icon = System.Drawing.SystemIcons.Shield; }
@@ -354,12 +354,12 @@ namespace Resguardo
         /// </summary>
         static string Hace(DateTime t)
         {
-            var ago = DateTime.Now - t;
-            if (ago.TotalMinutes < 2) return "hace un momento";
-            if (ago.TotalHours < 1) return $"hace {(int)ago.TotalMinutes} min";
-            if (ago.TotalHours < 24) return $"hace {(int)ago.TotalHours} h";
-            if (ago.TotalDays < 2) return "ayer";
-            return $"hace {(int)ago.TotalDays} días";
+            var transcurrido = DateTime.Now - t;
+            if (transcurrido.TotalMinutes < 2) return "hace un momento";
+            if (transcurrido.TotalHours < 1) return $"hace {(int)transcurrido.TotalMinutes} min";
+            if (transcurrido.TotalHours < 24) return $"hace {(int)transcurrido.TotalHours} h";
+            if (transcurrido.TotalDays < 2) return "ayer";
+            return $"hace {(int)transcurrido.TotalDays} días";
         }
 
         /// <summary>
@@ -393,9 +393,9 @@ namespace Resguardo
             // Red is shown only when Defender answered, real-time protection is off, and no other
             // antivirus has taken over. When another product replaces Defender, the screen does
             // not show red.
-            bool hayEquipo = estadoDefender != null && estadoDefender.Disponible
+            bool tiempoRealApagado = estadoDefender != null && estadoDefender.Disponible
                 && !estadoDefender.TiempoReal && estadoDefender.OtroAntivirus == null;
-            if (hayEquipo)
+            if (tiempoRealApagado)
             {
                 color = "Rojo"; icono = "IcoEscudoAlerta";
                 titulo = "La protección en tiempo real está apagada";
