@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Resguardo.Tests;
 
-/// <summary>Las reglas del motor en las que se apoyan los trabajos.</summary>
+/// <summary>Las reglas del motor en las que se apoyan los análisis y las acciones.</summary>
 public class ReglasTests
 {
     [Fact]

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Resguardo.Tests;
 
-/// <summary>Una prueba por trabajo, por el camino que siguen la ventana y el modo de consola.</summary>
+/// <summary>Una prueba por cada cosa que hace Resguardo, por el camino que siguen la ventana y el modo de consola.</summary>
 public class TrabajosTests
 {
     const string Run = @"Software\Microsoft\Windows\CurrentVersion\Run";
