@@ -60,13 +60,20 @@ public static class Persistencia
     }
 
     /// <summary>
-    /// Same mapping as Cuarentena.RegistryKeyEscritura: "32" is the 32-bit view, otherwise HKLM
-    /// is the 64-bit view and HKCU the process default, so a value read here is restored there.
+    /// La raíz y la vista que nombran los datos de un hallazgo o de la cuarentena ("HKLM" o "HKCU",
+    /// "32" o "64"). With "32" the 32-bit view is used; otherwise HKLM is forced to the 64-bit
+    /// view, and HKCU uses the default view of the process. Reading and restoring both go through
+    /// here, so a value read in one view is restored in the same one.
     /// </summary>
-    public static RegistryKey Abrir(string raiz, string vista, string clave, bool escritura)
+    public static (RegistryHive, RegistryView) Raiz(string raiz, string vista)
     {
         var hive = raiz == "HKLM" ? RegistryHive.LocalMachine : RegistryHive.CurrentUser;
-        var view = vista == "32" ? RegistryView.Registry32 : hive == RegistryHive.LocalMachine ? RegistryView.Registry64 : RegistryView.Default;
+        return (hive, vista == "32" ? RegistryView.Registry32 : hive == RegistryHive.LocalMachine ? RegistryView.Registry64 : RegistryView.Default);
+    }
+
+    public static RegistryKey Abrir(string raiz, string vista, string clave, bool escritura)
+    {
+        var (hive, view) = Raiz(raiz, vista);
         return Abrir(hive, view, clave, escritura);
     }
 

@@ -430,10 +430,7 @@ namespace Resguardo.Motor
 
         public static RegistryKey RegistryKeyEscritura(string raiz, string vista, string clave)
         {
-            var hive = raiz == "HKLM" ? RegistryHive.LocalMachine : RegistryHive.CurrentUser;
-            // With "32" the 32-bit view is used; otherwise HKLM is forced to the 64-bit view, and
-            // HKCU uses the default view of the process.
-            var view = vista == "32" ? RegistryView.Registry32 : hive == RegistryHive.LocalMachine ? RegistryView.Registry64 : RegistryView.Default;
+            var (hive, view) = Persistencia.Raiz(raiz, vista);
             // The base key is disposed here, but the returned subkey is not, so the caller must
             // dispose it.
             using (var @base = RegistryKey.OpenBaseKey(hive, view)) return @base.CreateSubKey(clave, true);
